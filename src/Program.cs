@@ -39,11 +39,11 @@ namespace EasyCompact
             }
             try
             {
-                // IndexOf returns -1 when "DB.mdb" is absent, giving 5, so a decrypted text
-                // shorter than five characters throws and ends in error_3; otherwise the split is
-                // silently wrong. The file name is everything up to and including the first
-                // "DB.mdb", and the password is the remainder.
+                // The file name is everything up to and including the first "DB.mdb", and the
+                // password is the remainder; a text without "DB.mdb" ends in error_3.
                 int i = ci.IndexOf("DB.mdb") + 6;
+                if (i < 6)
+                    throw new FormatException();
                 f = ci.Substring(0, i);
                 p = ci.Substring(i);
             }
