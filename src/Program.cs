@@ -5,6 +5,7 @@ using System.Threading;
 using Microsoft.Win32;
 using JRO;
 using System.Security.Cryptography;
+using System.Data.Common;
 
 namespace EasyCompact
 {
@@ -112,10 +113,11 @@ namespace EasyCompact
             // The temporary copy sits in the same folder with the same extension, so the move
             // below stays within one volume.
             string tc = Path.Combine(Path.GetDirectoryName(ac), Path.GetRandomFileName() + Path.GetExtension(ac));
-            string src = "Provider=Microsoft.Jet.OLEDB.4.0; Data Source=" + ac + "; Jet OLEDB:Database Password=" + p;
+            string src = new DbConnectionStringBuilder() { { "Provider", "Microsoft.Jet.OLEDB.4.0" }, { "Data Source", ac }, { "Jet OLEDB:Database Password", p } }.ConnectionString;
             // Engine Type=5 sets the output format of the compacted copy; the password is
-            // reapplied so the replacement opens with the same one.
-            string dest = "Provider=Microsoft.Jet.OLEDB.4.0; Data Source=" + tc + "; Jet OLEDB:Engine Type=5; Jet OLEDB:Database Password=" + p;
+            // reapplied so the replacement opens with the same one. The builder quotes values
+            // that hold a semicolon or quote.
+            string dest = new DbConnectionStringBuilder() { { "Provider", "Microsoft.Jet.OLEDB.4.0" }, { "Data Source", tc }, { "Jet OLEDB:Engine Type", 5 }, { "Jet OLEDB:Database Password", p } }.ConnectionString;
             IJetEngine je = new JetEngineClass();
             je.CompactDatabase(src, dest);
             // The original is deleted only after compaction succeeds; a failure in the move leaves

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft's JRO COM library and the Jet engine, which this machine lacks.
 // CompactDatabase copies the source database file to the destination; it does not compact.
 using System.IO;
-using System.Text.RegularExpressions;
+using System.Data.Common;
 
 namespace JRO
 {
@@ -19,7 +19,7 @@ namespace JRO
 
         static string DataSource(string cs)
         {
-            return Regex.Match(cs, "Data Source=([^;]*)").Groups[1].Value;
+            return (string)new DbConnectionStringBuilder() { ConnectionString = cs }["Data Source"];
         }
     }
 }

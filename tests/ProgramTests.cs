@@ -32,10 +32,12 @@ namespace EasyCompact.Tests
             }
         }
 
-        [Fact]
-        public void CompactsDatabaseInPlace()
+        [Theory]
+        [InlineData("")]
+        [InlineData(";x")]
+        public void CompactsDatabaseInPlace(string dirSuffix)
         {
-            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + dirSuffix);
             Directory.CreateDirectory(dir);
             string db = Path.Combine(dir, "shopDB.mdb");
             File.WriteAllText(db, "tables");
