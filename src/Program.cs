@@ -26,11 +26,11 @@ namespace EasyCompact
                 Thread.Sleep(100);
                 Environment.Exit(0);
             }
-            string ci = ""; string f = ""; string p = "";
+            string plain = ""; string f = ""; string p = "";
             try
             {
                 _salt = System.Text.Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
-                ci = DecString(args[0], "PASSPHRASE_PLACEHOLDER");
+                plain = DecString(args[0], "PASSPHRASE_PLACEHOLDER");
             }
             catch
             {
@@ -42,11 +42,11 @@ namespace EasyCompact
             {
                 // The file name is everything up to and including the first "DB.mdb", and the
                 // password is the remainder; a text without "DB.mdb" ends in error_3.
-                int i = ci.IndexOf("DB.mdb") + 6;
+                int i = plain.IndexOf("DB.mdb") + 6;
                 if (i < 6)
                     throw new FormatException();
-                f = ci.Substring(0, i);
-                p = ci.Substring(i);
+                f = plain.Substring(0, i);
+                p = plain.Substring(i);
             }
             catch
             {
