@@ -109,21 +109,21 @@ namespace EasyCompact
         #region EasyCompact
         public static void Comp(string f, string p)
         {
-            string ac = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), f);
+            string db = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), f);
             // The temporary copy sits in the same folder with the same extension, so the move
             // below stays within one volume.
-            string tc = Path.Combine(Path.GetDirectoryName(ac), Path.GetRandomFileName() + Path.GetExtension(ac));
-            string src = new DbConnectionStringBuilder() { { "Provider", "Microsoft.Jet.OLEDB.4.0" }, { "Data Source", ac }, { "Jet OLEDB:Database Password", p } }.ConnectionString;
+            string tmp = Path.Combine(Path.GetDirectoryName(db), Path.GetRandomFileName() + Path.GetExtension(db));
+            string src = new DbConnectionStringBuilder() { { "Provider", "Microsoft.Jet.OLEDB.4.0" }, { "Data Source", db }, { "Jet OLEDB:Database Password", p } }.ConnectionString;
             // Engine Type=5 sets the output format of the compacted copy; the password is
             // reapplied so the replacement opens with the same one. The builder quotes values
             // that hold a semicolon or quote.
-            string dest = new DbConnectionStringBuilder() { { "Provider", "Microsoft.Jet.OLEDB.4.0" }, { "Data Source", tc }, { "Jet OLEDB:Engine Type", 5 }, { "Jet OLEDB:Database Password", p } }.ConnectionString;
+            string dest = new DbConnectionStringBuilder() { { "Provider", "Microsoft.Jet.OLEDB.4.0" }, { "Data Source", tmp }, { "Jet OLEDB:Engine Type", 5 }, { "Jet OLEDB:Database Password", p } }.ConnectionString;
             IJetEngine je = new JetEngineClass();
             je.CompactDatabase(src, dest);
             // The original is deleted only after compaction succeeds; a failure in the move leaves
             // only the temporary copy.
-            File.Delete(ac);
-            File.Move(tc, ac);
+            File.Delete(db);
+            File.Move(tmp, db);
         }
         #endregion
     }
