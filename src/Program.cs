@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using System.Threading;
-using Microsoft.Win32;
 using JRO;
 using System.Security.Cryptography;
 using System.Data.Common;
